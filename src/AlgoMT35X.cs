@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using ViperExceptions = AlgoException.Exceptions;
+using ViperExceptions;
 using AlgoApi;
 using AlgoDioBase;
 using AlgoDioBase.StdOperations;
@@ -251,7 +251,7 @@ namespace AlgoLorririaMT35X
             // ConstructOperationQueue picks these by index, so inserting or reordering here
             // changes which step runs.
             PreRegionOperations.Add(new AlgoMt35CheckOtpControlByte(FpgaApiV04, Parameters));
-            PreRegionOperations.Add(new ClearStatusRegister(FpgaApiV04, Parameters, 0));
+            PreRegionOperations.Add(new AlgoMt35ClearStatusRegister(FpgaApiV04, Parameters, 0));
             PreRegionOperations.Add(new AlgoMt35ClearNvLockBits(FpgaApiV04, Parameters));
             PreRegionOperations.Add(new AlgoMt35ReadStatusRegister(FpgaApiV04, Parameters));
 
@@ -402,29 +402,29 @@ namespace AlgoLorririaMT35X
         {
             Queue<DriverOperation> retVal = new Queue<DriverOperation>();
 
-            // JobProcessEnum is read as an integer. 0 is the read job and 1 is the protect job in
+            // JobProcessEnum is read as an integer. 0 is the program job and 1 is the verify job in
             // the switches below.
             int jobIntVal = Convert.ToInt32(JobProcessEnum);
 
             if(type == ExecutionFlowType.Single)
             {
-                // Any JobProcessEnum value other than 0 is treated as ProtectVerify, not only 1.
-                Parameters.JobOperation = jobIntVal == 0 ? JobOperation.ReadVerify : JobOperation.ProtectVerify;
+                // Any JobProcessEnum value other than 0 is treated as VerifyOnly, not only 1.
+                Parameters.JobOperation = jobIntVal == 0 ? JobOperation.ProgramVerify : JobOperation.VerifyOnly;
 
                 // In Single flow the ID check always runs first, then the status read (index 4),
                 // before any region work.
                 retVal.Enqueue(new DriverOperation(DriverOperationType.OperationExecution, PreRegionOperations[0], null));   // Id Check
                 retVal.Enqueue(new DriverOperation(DriverOperationType.OperationExecution, PreRegionOperations[4], null));   // Read Status Register
 
-                if (Parameters.JobOperation == JobOperation.ReadVerify)
+                if (Parameters.JobOperation == JobOperation.ProgramVerify)
                 {
-                    // These pre-checks run only for ReadVerify. ProtectVerify goes straight to the
+                    // These pre-checks run only for ProgramVerify. VerifyOnly goes straight to the
                     // erase and program steps.
                     retVal.Enqueue(new DriverOperation(DriverOperationType.OperationExecution, PreRegionOperations[1], null)); // Otp Check
                     retVal.Enqueue(new DriverOperation(DriverOperationType.OperationExecution, PreRegionOperations[2], null)); // Status Register Check
                     retVal.Enqueue(new DriverOperation(DriverOperationType.OperationExecution, PreRegionOperations[3], null)); // Clear NV Lock Bits Check
 
-                    // OTP region work in the read job is set up before the erase and program
+                    // OTP region work in the program job is set up before the erase and program
                     // steps, and only when region 1 is enabled.
                     if (enabledRegions != null && enabledRegions.Contains(1))
                     {
@@ -460,14 +460,14 @@ namespace AlgoLorririaMT35X
                     // enabled but adds nothing for it.
                     switch (jobIntVal)
                     {
-                        // Read
+                        // Program
                         case 0:
-                            // In the read job, erase-verify comes before programming for the same
+                            // In the program job, erase-verify comes before programming for the same
                             // region.
                             retVal.Enqueue(new DriverOperation(DriverOperationType.MemoryEraseVerify, null, new[] { 0 }));
                             retVal.Enqueue(new DriverOperation(DriverOperationType.MemoryProgram, null, new[] { 0 }));
                             break;
-                        // Protect
+                        // Verify
                         case 1:
                             retVal.Enqueue(new DriverOperation(DriverOperationType.MemoryProgram, null, new[] { 0 }));
                             break;
@@ -481,12 +481,12 @@ namespace AlgoLorririaMT35X
                 {
                     switch (jobIntVal)
                     {
-                        // Read
+                        // Program
                         case 0:
                             retVal.Enqueue(new DriverOperation(DriverOperationType.MemoryEraseVerify, null, new[] { 1 }));
                             retVal.Enqueue(new DriverOperation(DriverOperationType.MemoryProgram, null, new[] { 1 }));
                             break;
-                        // Protect
+                        // Verify
                         case 1:
                             retVal.Enqueue(new DriverOperation(DriverOperationType.MemoryProgram, null, new[] { 1 }));
                             break;

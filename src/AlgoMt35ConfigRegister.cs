@@ -4,9 +4,7 @@ using System.ComponentModel;
 using System.Threading;
 using ViperExceptions;
 using AlgoFoundation;
-using AlgoBase;
 using AlgoApi;
-using DataIO.Viper.DriverInterface;
 using DataIO.Viper.DriverInterface.Driver;
 using DataIO.Logger;
 
@@ -134,12 +132,12 @@ namespace AlgoLorririaMT35X
 
         public void Run()
         {
-            // Setup writes and then verifies. Verify only compares the device with these
-            // properties. Program only reads the device back into the properties, replacing any
+            // Program writes and then verifies. Verify only compares the device with these
+            // properties. Read only reads the device back into the properties, replacing any
             // user settings. Other operations do nothing.
             switch (_parms.JobOperation)
             {
-                case JobOperation.JobSetupBlankDevice:
+                case JobOperation.ProgramVerify:
                     // Addresses 2 and 4 are never written or read.
                     WriteNonVolatileRegister(0x0, (byte)ConfReg0IoMode);
                     WriteNonVolatileRegister(0x1, ConfReg1DummycycleConfig);
@@ -151,10 +149,10 @@ namespace AlgoLorririaMT35X
                     // this point.
                     VerifyNonVolatileConfigurationRegister();
                     break;
-                case JobOperation.JobVerify:
+                case JobOperation.VerifyOnly:
                     VerifyNonVolatileConfigurationRegister();
                     break;
-                case JobOperation.JobProgram:
+                case JobOperation.ReadDevice:
                     ReadNonVolatileConfigurationRegister();
                     break;
             }

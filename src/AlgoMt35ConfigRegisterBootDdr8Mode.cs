@@ -4,9 +4,9 @@ using System.ComponentModel;
 using System.Threading;
 using AlgoApi;
 using AlgoFoundation;
-using AlbeRo.LumenX.Utilities;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.LumenX.Utilities;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 
 // ReSharper disable once CheckNamespace
@@ -75,7 +75,7 @@ public class AlgoMt35ConfigRegisterBootDdr8Mode : IRun, IOperation
         Strength18Ohm = 0xFC,
     }
 
-    protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+    protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
     private AlgoFpgaApiv04 _api;
     private AlgoMt35AlgorithmSettings _parms;
 
@@ -135,7 +135,7 @@ public class AlgoMt35ConfigRegisterBootDdr8Mode : IRun, IOperation
     {
         switch (_parms.JobOperation)
         {
-            case JobOperation.Write:
+            case JobOperation.ProgramVerify:
                 // Address 0 (I/O mode) is never written; its only option means "do not change".
                 // The write order is 1, 3, 5, 6, 7, the same order the verify pass uses.
                 WriteNonVolatileRegister(0x01, ConfReg1DummycycleConfig);
@@ -149,13 +149,13 @@ public class AlgoMt35ConfigRegisterBootDdr8Mode : IRun, IOperation
                 VerifyNonVolatileConfigurationRegister();
                 break;
 
-            case JobOperation.Verify:
+            case JobOperation.VerifyOnly:
                 VerifyNonVolatileConfigurationRegister();
                 break;
 
-            // The ReadIdcode job only reads the registers back into the properties and logs them.
+            // The ReadDevice job only reads the registers back into the properties and logs them.
             // It never compares them, so unexpected values do not fail the job.
-            case JobOperation.ReadIdcode:
+            case JobOperation.ReadDevice:
                 ReadNonVolatileConfigurationRegister();
                 break;
         }
@@ -192,7 +192,7 @@ public class AlgoMt35ConfigRegisterBootDdr8Mode : IRun, IOperation
         // ### dummy cycle address 0x01
         ReadNonVolatileRegister(0x01, out var regValue);
         Logger.Info($"### Read Non-Volatile Register - Address 0x01 : 0x{regValue:X2} ");
-        // Overwrites the configured value with what the device holds, so a later Write or Verify
+        // Overwrites the configured value with what the device holds, so a later program or verify
         // in the same session uses the device contents.
         ConfReg1DummycycleConfig = regValue;
 

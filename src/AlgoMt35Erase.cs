@@ -2,9 +2,9 @@ using System;
 using System.Collections.ObjectModel;
 using AlgoApi;
 using AlgoFoundation;
-using AlbeRo.LumenX.Utilities;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.LumenX.Utilities;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 
 // ReSharper disable once CheckNamespace
@@ -16,7 +16,7 @@ public class AlgoMt35Erase : IRun, IOperation
     /// <summary>
     /// Erases the user area in 128 kB sectors, one command batch per 16 sectors.
     /// </summary>
-    protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+    protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
     private AlgoFpgaApiv04 _api;
     private AlgoMt35AlgorithmSettings _parms;
 

@@ -4,9 +4,9 @@ using System.Linq;
 using System.Threading;
 using AlgoApi;
 using AlgoFoundation;
-using AlbeRo.LumenX.Utilities;
-using AlbeRo.Logger;
-using AlbeRo.Viper.DriverInterface.Driver;
+using DataIO.LumenX.Utilities;
+using DataIO.Logger;
+using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 
 // ReSharper disable once CheckNamespace
@@ -15,7 +15,7 @@ namespace AlgoLorririaMT35X;
 [Serializable]
 public class AlgoMt35IdCheck : IRun, IOperation
 {
-    protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+    protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
     private AlgoFpgaApiv04 _api;
     private AlgoMt35AlgorithmSettings _parms;
 

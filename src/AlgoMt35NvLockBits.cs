@@ -45,6 +45,7 @@ namespace AlgoLorririaMT35X
         {
             _api = api;
             _parms = parms;
+            Enabled = true;
             // Sector count is the user array size divided by 0x20000, rounded down; a trailing
             // partial sector gets no lock-bit entry.
             _numberOfSectors = SectorsCount(parms.PageSize * _parms.NumUserPages);
@@ -62,22 +63,22 @@ namespace AlgoLorririaMT35X
         public string LockBits { get; set; }
 
         /// <summary>
-        /// ProgramAndVerify writes the bits and then reads them back; Verify only reads back;
-        /// NoOperation only logs the current state. Any other operation leaves the lock bits
+        /// ProgramVerify writes the bits and then reads them back; VerifyOnly only reads back;
+        /// ReadDevice only logs the current state. Any other operation leaves the lock bits
         /// untouched.
         /// </summary>
         public void Run()
         {
             switch (_parms.JobOperation)
             {
-                case JobOperation.ProgramAndVerify:
+                case JobOperation.ProgramVerify:
                     ProgramLockBits();
                     VerifyPersistentProtectionBits();
                     break;
-                case JobOperation.Verify:
+                case JobOperation.VerifyOnly:
                     VerifyPersistentProtectionBits();
                     break;
-                case JobOperation.NoOperation:
+                case JobOperation.ReadDevice:
                     ReadSectorProtection();
                     break;
                 default:
