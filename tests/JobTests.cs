@@ -150,6 +150,12 @@ namespace Mt35X.Tests
             Assert.Equal(Enumerable.Range(3, 15), Enumerable.Range(0, 256).Where(i => chip.LockBytes[i] == 0x00));
             Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, chip.Password);
             Assert.Equal(0xFFFD, chip.SectorProtection);
+
+            HostJobRunner bootDdr8 = Host.Runner(chip, "BootInDdr8Mode=true", "ConfReg1DummycycleConfig=0x0A", "ConfReg7WrapConfiguration=Wrap64Byte",
+                                                 "LockBits=3-17", "StatusReg=0x1C", "OtpControlByte=ControlLock", "Password=0102030405060708",
+                                                 "ProtectionTypeSelection=PersistentProtectionMode");
+            Assert.True(bootDdr8.Run("program"), bootDdr8.Stopped);
+            Assert.Equal(new byte[] { 0xFF, 0x0A, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFE }, chip.NvConfig);
         }
 
         [Fact]
