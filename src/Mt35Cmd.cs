@@ -20,5 +20,4 @@ namespace AlgoLorririaMT35X
             X1 = 1
         }
     }
-
 }
