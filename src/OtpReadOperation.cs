@@ -36,9 +36,7 @@ namespace AlgoLorririaMT35X
             Logger.Info("   DUT{0}  ****   OtpReadOperation **** - Length:0x{1:X}, NumOfSlice:0x{2:X}, SliceOffset:{3:X} ", _parms.DutId, dataSlice.Length, dataSlice.NumberOfSlices, dataSlice.SliceOffset);
 
             SQspiCommandParameters parameters = new SQspiCommandParameters("OTP Read 4 Byte Addressing", 0x4B, 1, 1, 1, 4, 0, 8);
-            // The read length is fixed at 0x40, so unless OtpPageSize is 64 the length check below
-            // throws.
-            spiApiResponse dataResponse = _api.ReadDataFifo(parameters, (uint)0, 1, (uint)0x40 , out byte[] data);
+            spiApiResponse dataResponse = _api.ReadDataFifo(parameters, (uint)0, 1, (uint)_parms.OtpPageSize , out byte[] data);
 
             if (dataResponse.Fail)
                 throw new ViperException(ErrorCodes.ReadFault, "Read OTP Error !!! ");
