@@ -128,6 +128,11 @@ namespace AlgoLorririaMT35X
                                                       (uint)Mt35Cmd.CommandBusWidth.X1, 0, 0, 0,
                                                        0x08);
                     response = _api.ReadDataFifo(command, 0x00, 0x01, 0x01, out dataBuf);
+                    if (response.Fail)
+                    {
+                        throw new ViperException(ErrorCodes.ReadDeviceError, "Failed to Read Protection Management Register - " + response.ResponseString);
+                    }
+
                     Logger.Info($"Read - Protection Management Register: {dataBuf[0]:X2}");
                     ProtectManageReg = dataBuf[0];
                     _parms.ProtectManageRegAfterProgramming = ProtectManageReg;
@@ -145,7 +150,12 @@ namespace AlgoLorririaMT35X
             var command = new SQspiCommandParameters("Read Protection Management Register", Mt35Cmd.READ_PROTECTION_MANAGEMENT_REGISTER, (uint)Mt35Cmd.CommandBusWidth.X1, 0,
                                                 (uint)Mt35Cmd.CommandBusWidth.X1, 0, 0, 0,
                                                 0x08);
-            _api.ReadDataFifo(command, 0x00, 0x01, 0x01, out byte[] dataBuf);
+            var response = _api.ReadDataFifo(command, 0x00, 0x01, 0x01, out byte[] dataBuf);
+            if (response.Fail)
+            {
+                throw new ViperException(ErrorCodes.ReadDeviceError, "Failed to Read Protection Management Register - " + response.ResponseString);
+            }
+
             if ((ProtectManageReg & _mask) != (dataBuf[0] & _mask))
             {
                 throw new ViperException(ErrorCodes.DriverVerifyError, $"Verify Error: Protection Management Register - Bit:[7-0] - Expected:0x{ProtectManageReg & _mask:X2} - Actual:0x{dataBuf[0] & _mask:X2} ");
