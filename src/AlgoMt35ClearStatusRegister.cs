@@ -91,6 +91,11 @@ namespace AlgoLorririaMT35X
             // read back
             cmd = new SQspiCommandParameters("Read Status Register", 0x05, 1, 0, 1, 0, 0, 0, 0);
             status = _api.ReadDataFifo(cmd, 0, 1, 1, out data);
+            if (status.Fail)
+            {
+                throw new ViperException(ErrorCodes.Config, "Failed to Read Status Register - " + status.ResponseString);
+            }
+
             // Bits outside StatusRegisterMask are dropped before comparing, but _clearValue is not
             // masked. A clear value with bits outside the mask can therefore never match. Example:
             // read 0x03 with mask 0xFC gives 0x00, which matches a clear value of 0.

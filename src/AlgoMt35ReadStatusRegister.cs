@@ -3,6 +3,7 @@ using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
 using System;
 using System.Collections.ObjectModel;
+using ViperExceptions;
 
 namespace AlgoLorririaMT35X
 {
@@ -72,7 +73,12 @@ namespace AlgoLorririaMT35X
             var command = new SQspiCommandParameters("Read Status Register", (uint)Mt35Cmd.READ_STATUS_REGISTER, (uint)Mt35Cmd.CommandBusWidth.X1, 0, 
                                                  (uint)Mt35Cmd.CommandBusWidth.X1, 0, 0, 0);
 
-            _api.ReadDataFifo(command, 0, 1, 1, out byte[] readByte);
+            var response = _api.ReadDataFifo(command, 0, 1, 1, out byte[] readByte);
+            if (response.Fail)
+            {
+                throw new ViperException(ErrorCodes.ReadDeviceError, "Failed to Read Status Register - " + response.ResponseString);
+            }
+
             _parms.StatusRegisterBeforeProgramming[0] = readByte[0];
         }
 

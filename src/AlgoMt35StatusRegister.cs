@@ -101,7 +101,12 @@ namespace AlgoLorririaMT35X
                     command = new SQspiCommandParameters("Read Status Register", (uint)Mt35Cmd.READ_STATUS_REGISTER, (uint)Mt35Cmd.CommandBusWidth.X1, 0x00,
                                                     (uint)Mt35Cmd.CommandBusWidth.X1, 0x00, 0x00, 0x00, 0x00);   // end-before-data contains sequential dummy read
 
-                     _api.ReadDataFifo(command, 0x00, 0x01, 0x01, out byte[] data);
+                    var response = _api.ReadDataFifo(command, 0x00, 0x01, 0x01, out byte[] data);
+                    if (response.Fail)
+                    {
+                        throw new ViperException(ErrorCodes.ReadDeviceError, "Failed to Read Status Register - " + response.ResponseString);
+                    }
+
                     Logger.Info($"Read - Status Register: {data[0]:X2}");
                     StatusReg = data[0];
                     _parms.StatusRegisterAfterProgramming[0] = StatusReg;
@@ -120,6 +125,10 @@ namespace AlgoLorririaMT35X
                                                     (uint)Mt35Cmd.CommandBusWidth.X1, 0x00, 0x00, 0x00, 0x00);   // end-before-data contains sequential dummy read
 
             var res1 = _api.ReadDataFifo(command, 0x00, 0x01, 0x01, out byte[] data);
+            if (res1.Fail)
+            {
+                throw new ViperException(ErrorCodes.ReadDeviceError, "Failed to Read Status Register - " + res1.ResponseString);
+            }
 
             var readVal = (byte) (data[0] & _parms.StatusRegisterMask);     // apply mask for bits that are used
             if (StatusReg != readVal)
