@@ -204,9 +204,19 @@ public class AlgoMt35IdCheck : IRun, IOperation
         var cmdParWr = new SQspiCommandParameters("Write Reg", 0x81, 1, 1, 1, 4, 0, 0, 0x70, 6, 0xFFFFFF5F, 0x80,
             0xFFFFFF89);
 
-        // The response of this first read is not checked. Unlike the later read, it does not check
-        // for failure or a zero length.
-        _api.ReadDataFifo(cmdParRd, address, 1, 1, out var regValue);
+        var firstResp = _api.ReadDataFifo(cmdParRd, address, 1, 1, out var regValue);
+        if (firstResp.Fail)
+        {
+            throw new ViperException(ErrorCodes.PerformanceError,
+                $"Failed to read volatile register !!! ");
+        }
+
+        if (regValue.Length != 1)
+        {
+            throw new ViperException(ErrorCodes.PerformanceError,
+                $"Volatile Register({address}) setup Error - unexpected value length from device - {regValue.Length} !!! ");
+        }
+
         // Records the value found before any change, indexed by register address.
         _parms.ConfigRegisterBeforeProgramming[address] = regValue[0];
 
