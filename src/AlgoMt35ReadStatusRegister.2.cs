@@ -5,6 +5,7 @@ using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
 using System;
 using System.Collections.ObjectModel;
+using ViperExceptions;
 
 
 namespace AlgoLorririaMT35X
@@ -43,9 +44,12 @@ namespace AlgoLorririaMT35X
 
         public void Run()
         {
-            // The response status is not checked, so whatever lands in reg[0] is recorded.
             var smr7 = new SQspiCommandParameters("Read Status Register", (byte)AlgoMt35Commands.ReadStatusRegister, 1, 0, 1, AddressSize.NoAddress, 0, 0);
-            _api.ReadDataFifo(smr7, 0, sizeof(byte), 1, out byte[] reg);
+            spiApiResponse rstatus = _api.ReadDataFifo(smr7, 0, sizeof(byte), 1, out byte[] reg);
+            if (rstatus.Fail)
+            {
+                throw new ViperException(ErrorCodes.DriverMemoryReadError, "Failed to Read Status Register - " + rstatus.ResponseString);
+            }
             // This runs the same way for every job operation and fills slot 0 of the
             // before-programming snapshot.
             _parms.StatusRegisterBeforeProgramming[0] = reg[0];

@@ -68,9 +68,12 @@ namespace AlgoLorririaMT35X
                     VerifyStatusRegister();
                     break;
                 case JobOperation.Read:
-                    // The read status is not checked here, in verification, or in Read.
                     p = new SQspiCommandParameters("Read Status Register", (byte)AlgoMt35Commands.ReadStatusRegister, 1, 0, 1, AddressSize.NoAddress, 0, 0, 0);
-                    _api.ReadDataFifo(p, 0, sizeof(byte), 1, out byte[] reg);
+                    spiApiResponse rstatus = _api.ReadDataFifo(p, 0, sizeof(byte), 1, out byte[] reg);
+                    if (rstatus.Fail)
+                    {
+                        throw new ViperException(ErrorCodes.DriverMemoryReadError, "Failed to Read Status Register - " + rstatus.ResponseString);
+                    }
                     Logger.Info($"Read - Status Register: {reg[0]:X2}");
                     StatusReg = reg[0];
                     // Read stores the raw, unmasked byte, whereas verify stores the masked one.
@@ -81,7 +84,11 @@ namespace AlgoLorririaMT35X
         private void VerifyStatusRegister()
         {
             var rp = new SQspiCommandParameters("Read Status Register", (byte)AlgoMt35Commands.ReadStatusRegister, 1, 0, 1, AddressSize.NoAddress, 0, 0, 0);
-            _api.ReadDataFifo(rp, 0, sizeof(byte), 1, out byte[] reg);
+            spiApiResponse rstatus = _api.ReadDataFifo(rp, 0, sizeof(byte), 1, out byte[] reg);
+            if (rstatus.Fail)
+            {
+                throw new ViperException(ErrorCodes.DriverMemoryReadError, "Failed to Read Status Register - " + rstatus.ResponseString);
+            }
             // Only the bits in the mask are compared. Bits set by the device outside the mask
             // still pass, for example 0x83 with mask 0x7C gives 0x00.
             byte registerValue = (byte)(reg[0] & _parms.StatusRegisterMask);

@@ -281,9 +281,11 @@ namespace AlgoLorririaMT35X
             //Validate the data
 
             cmdWrStatusReg = new SQspiCommandParameters("Read Status Register", 0x05, 1, 0, 1, 0, 0, 0);
-            // The read status is not checked; the comparison below is the only check made on this
-            // read.
-            _api.ReadDataFifo(cmdWrStatusReg, 0, 1, 1, out var result);
+            status = _api.ReadDataFifo(cmdWrStatusReg, 0, 1, 1, out var result);
+            if (status.Fail)
+            {
+                throw new ViperException(ErrorCodes.SpiCommandFailed, string.Format(" Failed to read Status Register - {0}  ", status.ResponseString));
+            }
 
             // The whole byte must equal the written value, so a clearValue with bits the register
             // cannot hold will always fail here.
