@@ -49,7 +49,7 @@ namespace AlgoLorririaMT35X
 
         public void Run()
         {
-            byte srecOtpControlByte = _parms.Ref.OtpFileFlag;
+            byte otpFileFlag = _parms.Ref.OtpFileFlag;
             // Reads one byte of the OTP array at address 0x40, where the control byte is taken
             // from.
             SQspiCommandParameters cmd = new SQspiCommandParameters("Read OTP Array Control Byte", 0x4B, 1, 1, 1, 4, 0, 8);
@@ -71,10 +71,10 @@ namespace AlgoLorririaMT35X
 
             // Any nonzero file flag counts as enabled, and a zero flag always passes. Example:
             // flag 0x01 with control byte 0xFE gives bit 0 = 0, so it throws.
-            if ((srecOtpControlByte != 0x00) && otpDeviceProtBits == 0x00)
+            if ((otpFileFlag != 0x00) && otpDeviceProtBits == 0x00)
             {
                 throw new ViperException(ErrorCodes.Verify,
-                    $"The OTP Array is already protected - Programming enabled OTP Array: {srecOtpControlByte:X2} - OTP Control Byte: {data[0]:X2}");
+                    $"The OTP Array is already protected - Programming enabled OTP Array: {otpFileFlag:X2} - OTP Control Byte: {data[0]:X2}");
             }
         }
 

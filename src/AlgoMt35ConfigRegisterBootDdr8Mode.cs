@@ -167,10 +167,10 @@ public class AlgoMt35ConfigRegisterBootDdr8Mode : IRun, IOperation
         // the opcode differs (0xB1 here, 0x81 there).
         var cmdPar = new SQspiCommandParameters("Write NonV-Reg", 0xB1, 1, 1, 1, 4, 0, 0, 0x70, 6, 0xFFFFFF5F, 0x80,
             0xFFFFFF89);
-        var value1 = new[] { value };
+        var writeData = new[] { value };
 
         // A failed response throws, so any write after the failing address is not attempted.
-        var resp = _api.WriteCmdFifoData(cmdPar, address, value1, true, true);
+        var resp = _api.WriteCmdFifoData(cmdPar, address, writeData, true, true);
         if (resp.Fail)
         {
             throw new ViperException(ErrorCodes.WriteError,
@@ -236,7 +236,7 @@ public class AlgoMt35ConfigRegisterBootDdr8Mode : IRun, IOperation
         // set up by the ID check.
         var cmdPar = new SQspiCommandParameters("Read NonV-Reg", 0xB5, 1, 1, 1, 4, 0, 8);
 
-        var resp = _api.ReadDataFifo(cmdPar, address, 1, 1, out var id);
+        var resp = _api.ReadDataFifo(cmdPar, address, 1, 1, out var buffer);
         if (resp.Fail)
         {
             throw new ViperException(ErrorCodes.PerformanceError,
@@ -245,13 +245,13 @@ public class AlgoMt35ConfigRegisterBootDdr8Mode : IRun, IOperation
 
         // Exactly one byte is expected. Any other length throws instead of returning a partial or
         // padded value.
-        if (id.Length != 1)
+        if (buffer.Length != 1)
         {
             throw new ViperException(ErrorCodes.PerformanceError,
-                $"Volatile Register({address}) setup Error - unexpected value length from device - {id.Length} !!! ");
+                $"Volatile Register({address}) setup Error - unexpected value length from device - {buffer.Length} !!! ");
         }
 
-        regValue = id[0];
+        regValue = buffer[0];
     }
 
     public bool Validate(Collection<DriverValidationError> errors)

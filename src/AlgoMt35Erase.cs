@@ -46,11 +46,11 @@ public class AlgoMt35Erase : IRun, IOperation
 
         // NumUserPages / 512 truncates, so any pages beyond the last full multiple of 512 are not
         // covered. The loop steps by 16 because each EraseDevice call handles 16 sectors.
-        for (uint lTemp = 0; lTemp < _parms.NumUserPages / 512; lTemp += 16)
+        for (uint sector = 0; sector < _parms.NumUserPages / 512; sector += 16)
         {
-            // lTemp * 4096 * 32 equals lTemp * 128 kB. With lTemp = 16, the address is 0x200000,
+            // sector * 4096 * 32 equals sector * 128 kB. With sector = 16, the address is 0x200000,
             // which is 16 sectors past the previous batch.
-            var address = lTemp * 4096 * 32;
+            var address = sector * 4096 * 32;
             _api.EraseDevice(cmdParEr, 16, 128 * 1024, address, 128 * 1024);
 
             // Each batch of 16 sector erases must finish within the 20000 timeout before the next

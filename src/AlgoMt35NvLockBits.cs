@@ -99,12 +99,12 @@ namespace AlgoLorririaMT35X
                 long address = GetAddressFromRegionIndex(regionIndex);
 
                 SQspiCommandParameters parameters = new SQspiCommandParameters("Read Lock Bits", _readCommand, 1, 1, 1, 4, 0, 0);
-                spiApiResponse result = _api.ReadDataFifo(parameters, (uint)address, 1, 1, out byte[] respond);
+                spiApiResponse result = _api.ReadDataFifo(parameters, (uint)address, 1, 1, out byte[] data);
                 if (result.Fail) throw new ViperException(ErrorCodes.SecureFault, "Failed to Read Lock Bits - " + result.ResponseString);
 
-                if (respond[0] != Regions[regionIndex])
+                if (data[0] != Regions[regionIndex])
                 {                                                
-                    throw new ViperException(ErrorCodes.VerifyFault, $"Verify Lock Bits Error: Lock Bits Index {regionIndex} - Address 0x{address:X4} - Expected:0x{Regions[regionIndex]:X2} - Actual:0x{respond[0]:X2} ");                  
+                    throw new ViperException(ErrorCodes.VerifyFault, $"Verify Lock Bits Error: Lock Bits Index {regionIndex} - Address 0x{address:X4} - Expected:0x{Regions[regionIndex]:X2} - Actual:0x{data[0]:X2} ");                  
                 }
 
                 // Run-length summary: a run is flushed when the value changes, and the final run
@@ -112,13 +112,13 @@ namespace AlgoLorririaMT35X
                 // ..., Lock Bits 2 - 2 == FF ...".
                 if (regionIndex == 0)
                 {
-                    lastDefinedRegionStatus = respond[0];
+                    lastDefinedRegionStatus = data[0];
                     lastDefinedRegionIndex = 0;
                 }
-                else if (respond[0] != lastDefinedRegionStatus)
+                else if (data[0] != lastDefinedRegionStatus)
                 {                     
                     _parms.NvLockBitsAfterProgramming += string.Format("Lock Bits {0} - {1} == {2}, ", lastDefinedRegionIndex, regionIndex - 1, FormatValue(lastDefinedRegionStatus));
-                    lastDefinedRegionStatus = respond[0];
+                    lastDefinedRegionStatus = data[0];
                     lastDefinedRegionIndex = regionIndex;
                 }
 
@@ -144,39 +144,39 @@ namespace AlgoLorririaMT35X
         private void ReadSectorProtection()
         {
             SQspiCommandParameters parameters = new SQspiCommandParameters("Read Lock Bits", _readCommand, 1, 1, 1, 4, 0, 0);
-            spiApiResponse result = _api.ReadDataFifo(parameters, (uint)GetAddressFromRegionIndex(0), 1, 1, out byte[] respond);
+            spiApiResponse result = _api.ReadDataFifo(parameters, (uint)GetAddressFromRegionIndex(0), 1, 1, out byte[] data);
             if (result.Fail) throw new ViperException(ErrorCodes.SecureFault, "Failed to Read Lock Bits - " + result.ResponseString);
 
             // Sector 0 is read once before the loop to seed the first run, and is read again on
             // the first pass.
-            byte lastDefinedRegionStatus = respond[0];
+            byte lastDefinedRegionStatus = data[0];
             int lastDefinedRegionIndex = 0;
 
             for (int regionIndex = 0; regionIndex < _numberOfSectors; regionIndex++)
             {
-                result = _api.ReadDataFifo(parameters, (uint)GetAddressFromRegionIndex(regionIndex), 1, 1, out respond);
+                result = _api.ReadDataFifo(parameters, (uint)GetAddressFromRegionIndex(regionIndex), 1, 1, out data);
                 if (result.Fail) throw new ViperException(ErrorCodes.SecureFault, "Failed to Read Lock Bits - " + result.ResponseString);
 
                 // The last sector closes the open run, and logs itself as a one-sector run when
                 // its value differs.
                 if (regionIndex == _numberOfSectors - 1)
                 {
-                    if (respond[0] == lastDefinedRegionStatus)
+                    if (data[0] == lastDefinedRegionStatus)
                     {
                         Logger.Info(string.Format("Lock Bits {0} - {1} == {2}", lastDefinedRegionIndex, regionIndex, FormatValue(lastDefinedRegionStatus)));
                     }
                     else
                     {
                         Logger.Info(string.Format("Lock Bits {0} - {1} == {2}", lastDefinedRegionIndex, regionIndex - 1, FormatValue(lastDefinedRegionStatus)));
-                        Logger.Info(string.Format("Lock Bits {0} - {1} == {2}", regionIndex, regionIndex, FormatValue(respond[0])));
+                        Logger.Info(string.Format("Lock Bits {0} - {1} == {2}", regionIndex, regionIndex, FormatValue(data[0])));
                     }
                 }
                 else
                 {
-                    if (respond[0] != lastDefinedRegionStatus)
+                    if (data[0] != lastDefinedRegionStatus)
                     {
                         Logger.Info(string.Format("Lock Bits {0} - {1} == {2}", lastDefinedRegionIndex, regionIndex - 1, FormatValue(lastDefinedRegionStatus)));
-                        lastDefinedRegionStatus = respond[0];
+                        lastDefinedRegionStatus = data[0];
                         lastDefinedRegionIndex = regionIndex;
                     }
                 }

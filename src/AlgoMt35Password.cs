@@ -117,10 +117,10 @@ namespace AlgoLorririaMT35X
                         
                         var command = new SQspiCommandParameters("Write Password", 0x28, (uint)Mt35Cmd.CommandBusWidth.X1, 0,
                                                             (uint)Mt35Cmd.CommandBusWidth.X1, 0, 0, 0, 5, 6, 0xFFFFFFFE, 0, 0xFFFFFFFF);
-                        var resP = _api.WriteCmdFifoData(command, 0x00, dataBuf, true, true);
-                        if (resP.Fail)
+                        var response = _api.WriteCmdFifoData(command, 0x00, dataBuf, true, true);
+                        if (response.Fail)
                         {
-                            throw new ViperException(ErrorCodes.DriverProgramError, $"Failed to write Password Register :0x{resP.ResponseValue:X8} - {resP.ResponseString}");
+                            throw new ViperException(ErrorCodes.DriverProgramError, $"Failed to write Password Register :0x{response.ResponseValue:X8} - {response.ResponseString}");
                         }
                     }
                     VerifyPasswordRegister();

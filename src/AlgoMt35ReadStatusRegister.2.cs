@@ -44,8 +44,8 @@ namespace AlgoLorririaMT35X
 
         public void Run()
         {
-            var smr7 = new SQspiCommandParameters("Read Status Register", (byte)AlgoMt35Commands.ReadStatusRegister, 1, 0, 1, AddressSize.NoAddress, 0, 0);
-            spiApiResponse rstatus = _api.ReadDataFifo(smr7, 0, sizeof(byte), 1, out byte[] reg);
+            var rp = new SQspiCommandParameters("Read Status Register", (byte)AlgoMt35Commands.ReadStatusRegister, 1, 0, 1, AddressSize.NoAddress, 0, 0);
+            spiApiResponse rstatus = _api.ReadDataFifo(rp, 0, sizeof(byte), 1, out byte[] reg);
             if (rstatus.Fail)
             {
                 throw new ViperException(ErrorCodes.DriverMemoryReadError, "Failed to Read Status Register - " + rstatus.ResponseString);

@@ -110,11 +110,11 @@ namespace AlgoLorririaMT35X
                     var command = new SQspiCommandParameters("Write Sector Protection Security Register", _writeCommand, 0x01, 0,
                                                              (uint)Mt35Cmd.CommandBusWidth.X1, 0, 0, 0, 5, 
                                                              6, 0xFFFFFFFE, 0, 0xFFFFFFFF);
-                    var resP = _api.WriteCmdFifoData(command, 0, new byte[] { (byte)ProtectionTypeSelection, 0xFF}, true, true);
+                    var response = _api.WriteCmdFifoData(command, 0, new byte[] { (byte)ProtectionTypeSelection, 0xFF}, true, true);
 
-                    if (resP.Fail)
+                    if (response.Fail)
                     {
-                        throw new ViperException(ErrorCodes.DriverProgramError, "Failed to Write Sector Protection Security Register - " + resP.ResponseString);
+                        throw new ViperException(ErrorCodes.DriverProgramError, "Failed to Write Sector Protection Security Register - " + response.ResponseString);
                     }
 
                     VerifyAspRegister();

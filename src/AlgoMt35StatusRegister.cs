@@ -124,10 +124,10 @@ namespace AlgoLorririaMT35X
             var command = new SQspiCommandParameters("Read Status Register", (uint)Mt35Cmd.READ_STATUS_REGISTER, (uint)Mt35Cmd.CommandBusWidth.X1, 0x00,
                                                     (uint)Mt35Cmd.CommandBusWidth.X1, 0x00, 0x00, 0x00, 0x00);   // end-before-data contains sequential dummy read
 
-            var res1 = _api.ReadDataFifo(command, 0x00, 0x01, 0x01, out byte[] data);
-            if (res1.Fail)
+            var response = _api.ReadDataFifo(command, 0x00, 0x01, 0x01, out byte[] data);
+            if (response.Fail)
             {
-                throw new ViperException(ErrorCodes.ReadDeviceError, "Failed to Read Status Register - " + res1.ResponseString);
+                throw new ViperException(ErrorCodes.ReadDeviceError, "Failed to Read Status Register - " + response.ResponseString);
             }
 
             var readVal = (byte) (data[0] & _parms.StatusRegisterMask);     // apply mask for bits that are used

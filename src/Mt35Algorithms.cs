@@ -85,12 +85,12 @@ namespace AlgoLorririaMT35X
 
         public void Run()
         {
-            var isFailBitSet = _parms.Ref.OtpFileFlag;
-            SQspiCommandParameters cmdRdStatusReg = new SQspiCommandParameters("Read OTP Array Control Byte", 0x4B, 1,
+            var otpFileFlag = _parms.Ref.OtpFileFlag;
+            SQspiCommandParameters cmdRdOtpControlByte = new SQspiCommandParameters("Read OTP Array Control Byte", 0x4B, 1,
                 1, 1, 4, 0, 8);
             // Reads one byte at address 0x40 using the 4-byte address and 8 dummy cycles given in
             // the command parameters above.
-            var status = _api.ReadDataFifo(cmdRdStatusReg, 0x40, 1, 1, out var result);
+            var status = _api.ReadDataFifo(cmdRdOtpControlByte, 0x40, 1, 1, out var result);
 
             if (status.Fail)
             {
@@ -103,12 +103,12 @@ namespace AlgoLorririaMT35X
 
             // Only bit 0 of the control byte is tested; the upper bits are stored in the settings
             // but never checked.
-            int isFailed = result[0] & 0x01;
+            int otpDeviceProtBits = result[0] & 0x01;
 
             // Throws only when an OTP file is flagged for programming and bit 0 is already clear.
             // With no OTP file flagged (OtpFileFlag is 0) the byte is read and recorded but never
             // rejected.
-            if (isFailBitSet != 0 && isFailed == 0)
+            if (otpFileFlag != 0 && otpDeviceProtBits == 0)
             {
                 throw new ViperException(ErrorCodes.SpiRegisterVerifyFailed, $"The OTP Array is already protected - Control Byte: {result[0]:X2}");
             }
@@ -160,8 +160,8 @@ namespace AlgoLorririaMT35X
 
         public void Run()
         {
-            SQspiCommandParameters cmdRdStatusReg = new SQspiCommandParameters("Read Sector Protection Register", 0x2D, 1, 0, 1, 0, 0, 0);
-            var status = _api.ReadDataFifo(cmdRdStatusReg, 0, 1, 1, out var result);
+            SQspiCommandParameters cmdRdRegister = new SQspiCommandParameters("Read Sector Protection Register", 0x2D, 1, 0, 1, 0, 0, 0);
+            var status = _api.ReadDataFifo(cmdRdRegister, 0, 1, 1, out var result);
 
             if (status.Fail)
             {
@@ -185,8 +185,8 @@ namespace AlgoLorririaMT35X
                 }
 
                 //check if we unlocked the device
-                cmdRdStatusReg = new SQspiCommandParameters("Read Global Freeze Bit", 0xA7, 1, 0, 1, 0, 0, 0);
-                status = _api.ReadDataFifo(cmdRdStatusReg, 0, 1, 1, out result);
+                cmdRdRegister = new SQspiCommandParameters("Read Global Freeze Bit", 0xA7, 1, 0, 1, 0, 0, 0);
+                status = _api.ReadDataFifo(cmdRdRegister, 0, 1, 1, out result);
 
                 if (status.Fail)
                 {
@@ -269,9 +269,9 @@ namespace AlgoLorririaMT35X
 
         public void Run()
         {
-            SQspiCommandParameters cmdWrStatusReg = new SQspiCommandParameters("Write Status Register", 0x01, 1, 0, 1, 0, 0, 0,
+            SQspiCommandParameters cmdStatusReg = new SQspiCommandParameters("Write Status Register", 0x01, 1, 0, 1, 0, 0, 0,
                 0x70, 6, 0xFFFFFF5F, 0x80, 0xFFFFFF89);
-            var status = _api.WriteCmdFifoData(cmdWrStatusReg, 0, new[] { _clearValue });
+            var status = _api.WriteCmdFifoData(cmdStatusReg, 0, new[] { _clearValue });
 
             if (status.Fail)
             {
@@ -280,8 +280,8 @@ namespace AlgoLorririaMT35X
 
             //Validate the data
 
-            cmdWrStatusReg = new SQspiCommandParameters("Read Status Register", 0x05, 1, 0, 1, 0, 0, 0);
-            status = _api.ReadDataFifo(cmdWrStatusReg, 0, 1, 1, out var result);
+            cmdStatusReg = new SQspiCommandParameters("Read Status Register", 0x05, 1, 0, 1, 0, 0, 0);
+            status = _api.ReadDataFifo(cmdStatusReg, 0, 1, 1, out var result);
             if (status.Fail)
             {
                 throw new ViperException(ErrorCodes.SpiCommandFailed, string.Format(" Failed to read Status Register - {0}  ", status.ResponseString));
@@ -488,11 +488,11 @@ namespace AlgoLorririaMT35X
         /// </summary>
         private void WriteNonVolatileRegister(byte address, byte value)
         {
-            SQspiCommandParameters cmdWriteVolatileConfigurationRegister = new SQspiCommandParameters("Write NonV-Reg", 0xB1, 1, 1,
+            SQspiCommandParameters cmdWriteNonVolatileConfigurationRegister = new SQspiCommandParameters("Write NonV-Reg", 0xB1, 1, 1,
                 1, 4, 0, 0, 0x70, 6, 0xFFFFFF5F, 0x80, 0xFFFFFF89);
 
             var cmdStatus =
-                _api.WriteCmdFifoData(cmdWriteVolatileConfigurationRegister, address, new[] {value});
+                _api.WriteCmdFifoData(cmdWriteNonVolatileConfigurationRegister, address, new[] {value});
 
             if (cmdStatus.Fail)
             {
@@ -562,11 +562,11 @@ namespace AlgoLorririaMT35X
         /// </summary>
         private void ReadNonVolatileRegister(byte address, out byte regValue)
         {
-            SQspiCommandParameters cmdReadVolatileConfigurationRegister = new SQspiCommandParameters("Read NonV-Reg", 0xB5, 1, 1, 1,
+            SQspiCommandParameters cmdReadNonVolatileConfigurationRegister = new SQspiCommandParameters("Read NonV-Reg", 0xB5, 1, 1, 1,
                 4, 0, 8);
 
             var status =
-                _api.ReadDataFifo(cmdReadVolatileConfigurationRegister, address, 1, 1, out var result);
+                _api.ReadDataFifo(cmdReadNonVolatileConfigurationRegister, address, 1, 1, out var result);
 
             if (status.Fail)
             {
