@@ -281,8 +281,6 @@ namespace AlgoLorririaMT35X
         // Collect UniqueId, Registers, and NV Lock Bits
         public override string CollectDeviceInfo()
         {
-            // DutId is written as two hex digits, so slot 10 becomes "0A".
-            string slot = DutId.ToString("X2");
             // The logged JEDEC ID is the expected ChipId from the settings, not bytes read back
             // from the chip. It assumes ChipId holds at least six bytes.
             string jedecId = $"{Parameters.ChipId[0]:X2} {Parameters.ChipId[1]:X2} {Parameters.ChipId[2]:X2} {Parameters.ChipId[3]:X2} {Parameters.ChipId[4]:X2} {Parameters.ChipId[5]:X2}";
@@ -314,12 +312,6 @@ namespace AlgoLorririaMT35X
             string postSecProtReg =
                 FpgaApi.CreateStringFromBuffer("", new byte[] { Parameters.SectorProtSecRegAfterProgramming });
 
-            string isPasswordProtected =
-                Parameters.PasswordProtected;
-
-            string nvLockBitsState =
-                Parameters.NvLockBitsAfterProgramming;
-
             string programmedBytes =
                 $"{Parameters.ProgrammedBytes:X8}";
 
@@ -337,8 +329,8 @@ namespace AlgoLorririaMT35X
                     PostOtp = postOtp.TrimEnd(' '),
                     PreSecProtReg = preSecProtReg.TrimEnd(' '),
                     PostSecProtReg = postSecProtReg.TrimEnd(' '),
-                    IsPasswordProtected = isPasswordProtected.TrimEnd(' '),
-                    NvLockBitsState = nvLockBitsState.TrimEnd(' ').TrimEnd(','),
+                    IsPasswordProtected = Parameters.PasswordProtected.TrimEnd(' '),
+                    NvLockBitsState = Parameters.NvLockBitsAfterProgramming.TrimEnd(' ').TrimEnd(','),
                     ProgrammedBytes = programmedBytes.TrimEnd(' '),
                     ReadAfterWriteFailures = Parameters.Failures.TrimEnd(' ')
                 },

@@ -112,12 +112,11 @@ namespace AlgoLorririaMT35X
                     if (!Password.SequenceEqual(_defaultPassword) &&
                         ReadPasswordRegister().SequenceEqual(_defaultPassword))
                     {
-                        var dataBuf = Password;
                         Logger.Info("Writing user password");
                         
                         var command = new SQspiCommandParameters("Write Password", 0x28, (uint)Mt35Cmd.CommandBusWidth.X1, 0,
                                                             (uint)Mt35Cmd.CommandBusWidth.X1, 0, 0, 0, 5, 6, 0xFFFFFFFE, 0, 0xFFFFFFFF);
-                        var response = _api.WriteCmdFifoData(command, 0x00, dataBuf, true, true);
+                        var response = _api.WriteCmdFifoData(command, 0x00, Password, true, true);
                         if (response.Fail)
                         {
                             throw new ViperException(ErrorCodes.DriverProgramError, $"Failed to write Password Register :0x{response.ResponseValue:X8} - {response.ResponseString}");
@@ -131,8 +130,7 @@ namespace AlgoLorririaMT35X
                     break;
 
                 case JobOperation.ReadDevice:
-                    var pass = ReadPasswordRegister();
-                    Password = pass;
+                    Password = ReadPasswordRegister();
                     if (Password.SequenceEqual(_defaultPassword) && ReadPasswordRegister().SequenceEqual(_defaultPassword))
                     {
                         Logger.Info($"Password has not been written");

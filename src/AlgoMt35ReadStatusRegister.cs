@@ -70,7 +70,7 @@ namespace AlgoLorririaMT35X
         /// </summary>
         public void Run()
         {
-            var command = new SQspiCommandParameters("Read Status Register", (uint)Mt35Cmd.READ_STATUS_REGISTER, (uint)Mt35Cmd.CommandBusWidth.X1, 0, 
+            var command = new SQspiCommandParameters("Read Status Register", Mt35Cmd.READ_STATUS_REGISTER, (uint)Mt35Cmd.CommandBusWidth.X1, 0, 
                                                  (uint)Mt35Cmd.CommandBusWidth.X1, 0, 0, 0);
 
             var response = _api.ReadDataFifo(command, 0, 1, 1, out byte[] readByte);

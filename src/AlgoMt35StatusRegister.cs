@@ -82,7 +82,7 @@ namespace AlgoLorririaMT35X
             switch (_parms.JobOperation)
             {
                 case JobOperation.ProgramVerify:
-                    var command = new SQspiCommandParameters("Write Status Register1", (uint)Mt35Cmd.WRITE_STATUS_REGISTER, (uint)Mt35Cmd.CommandBusWidth.X1, 0,
+                    var command = new SQspiCommandParameters("Write Status Register1", Mt35Cmd.WRITE_STATUS_REGISTER, (uint)Mt35Cmd.CommandBusWidth.X1, 0,
                         (uint)Mt35Cmd.CommandBusWidth.X1, 0, 0, 0, 5, 6, 0xFFFFFFFC, 0, 0xFFFFFFFF);
                     var resStatReg = _api.WriteCmdFifoData(command, 0, new[] { StatusReg }, true, true);
                     if (resStatReg.Fail)
@@ -98,7 +98,7 @@ namespace AlgoLorririaMT35X
                     break;
 
                 case JobOperation.ReadDevice:
-                    command = new SQspiCommandParameters("Read Status Register", (uint)Mt35Cmd.READ_STATUS_REGISTER, (uint)Mt35Cmd.CommandBusWidth.X1, 0x00,
+                    command = new SQspiCommandParameters("Read Status Register", Mt35Cmd.READ_STATUS_REGISTER, (uint)Mt35Cmd.CommandBusWidth.X1, 0x00,
                                                     (uint)Mt35Cmd.CommandBusWidth.X1, 0x00, 0x00, 0x00, 0x00);   // end-before-data contains sequential dummy read
 
                     var response = _api.ReadDataFifo(command, 0x00, 0x01, 0x01, out byte[] data);
@@ -121,7 +121,7 @@ namespace AlgoLorririaMT35X
         private void VerifyStatusRegister()
         {
             // Verify Status Register
-            var command = new SQspiCommandParameters("Read Status Register", (uint)Mt35Cmd.READ_STATUS_REGISTER, (uint)Mt35Cmd.CommandBusWidth.X1, 0x00,
+            var command = new SQspiCommandParameters("Read Status Register", Mt35Cmd.READ_STATUS_REGISTER, (uint)Mt35Cmd.CommandBusWidth.X1, 0x00,
                                                     (uint)Mt35Cmd.CommandBusWidth.X1, 0x00, 0x00, 0x00, 0x00);   // end-before-data contains sequential dummy read
 
             var response = _api.ReadDataFifo(command, 0x00, 0x01, 0x01, out byte[] data);

@@ -35,7 +35,7 @@ namespace AlgoLorririaMT35X
 
         public bool ModifiesDevice => false;
 
-        public long SliceSize => (long)_parms.OtpPageSize;
+        public long SliceSize => _parms.OtpPageSize;
 
         /// <summary>
         /// The repeat length and pattern are fixed by OtpPageSize; the setters ignore what they are
@@ -87,7 +87,7 @@ namespace AlgoLorririaMT35X
         public void EndWrite(IMultiSlice slice)
         {
             SQspiCommandParameters parameters = new SQspiCommandParameters("OTP Read 4 Byte Addressing", 0x4B, 1, 1, 1, 4, 0, 8);
-            spiApiResponse dataResponse = _api.ReadDataFifo(parameters, (uint)0, 1, (uint)_parms.OtpPageSize, out byte[] data);
+            spiApiResponse dataResponse = _api.ReadDataFifo(parameters, 0, 1, (uint)_parms.OtpPageSize, out byte[] data);
 
             if (dataResponse.Fail)
                 throw new ViperException(ErrorCodes.RepeatFault, "Read OTP Error !!! ");

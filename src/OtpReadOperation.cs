@@ -36,7 +36,7 @@ namespace AlgoLorririaMT35X
             Logger.Info("   DUT{0}  ****   OtpReadOperation **** - Length:0x{1:X}, NumOfSlice:0x{2:X}, SliceOffset:{3:X} ", _parms.DutId, dataSlice.Length, dataSlice.NumberOfSlices, dataSlice.SliceOffset);
 
             SQspiCommandParameters parameters = new SQspiCommandParameters("OTP Read 4 Byte Addressing", 0x4B, 1, 1, 1, 4, 0, 8);
-            spiApiResponse dataResponse = _api.ReadDataFifo(parameters, (uint)0, 1, (uint)_parms.OtpPageSize , out byte[] data);
+            spiApiResponse dataResponse = _api.ReadDataFifo(parameters, 0, 1, (uint)_parms.OtpPageSize , out byte[] data);
 
             if (dataResponse.Fail)
                 throw new ViperException(ErrorCodes.ReadFault, "Read OTP Error !!! ");
@@ -58,7 +58,7 @@ namespace AlgoLorririaMT35X
 
         public long SliceSize
         {
-            get => (long)_parms.OtpPageSize;
+            get => _parms.OtpPageSize;
             // Setting SliceSize writes straight into the shared settings, which changes the page
             // size used by the other OTP operations.
             set => _parms.OtpPageSize = value;

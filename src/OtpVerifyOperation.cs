@@ -36,7 +36,7 @@ namespace AlgoLorririaMT35X
 
         public bool ModifiesDevice => false;
 
-        public long SliceSize => (long)_parms.OtpPageSize;
+        public long SliceSize => _parms.OtpPageSize;
 
 
         public OtpVerifyOperation(AlgoFpgaApiv04 api, AlgoMt35AlgorithmSettings parameters)
@@ -63,7 +63,7 @@ namespace AlgoLorririaMT35X
             Console.WriteLine("    OtpVerifyOperation.EndWrite()  slice.SliceOffset: 0x{0} ", slice.SliceOffset.ToString("X8"));
 
             SQspiCommandParameters parameters = new SQspiCommandParameters("OTP Read 4 Byte Addressing", 0x4B, 1, 1, 1, 4, 0, 8);
-            spiApiResponse dataResponse = _api.ReadDataFifo(parameters, (uint)0, 1, (uint)_parms.OtpPageSize, out byte[] data);
+            spiApiResponse dataResponse = _api.ReadDataFifo(parameters, 0, 1, (uint)_parms.OtpPageSize, out byte[] data);
 
             if (dataResponse.Fail)
                 throw new ViperException(ErrorCodes.VerifyFault, "Read OTP Error !!! ");

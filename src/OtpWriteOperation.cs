@@ -31,7 +31,7 @@ namespace AlgoLorririaMT35X
 
         public bool ModifiesDevice => true;
 
-        public long SliceSize => (long)_parms.OtpPageSize;
+        public long SliceSize => _parms.OtpPageSize;
 
 
         public OtpWriteOperation(AlgoFpgaApiv04 api, AlgoMt35AlgorithmSettings parameters)
@@ -57,7 +57,7 @@ namespace AlgoLorririaMT35X
 
             SQspiCommandParameters parameters = new SQspiCommandParameters("OTP Read 4 Byte Addressing", 0x42, 1, 1, 1, 4, 0, 0, 0x70, 0x6, 0xFFFFFF5F, 0x80, 0xFFFFFF89);
             // The OTP page is always written from address 0; the slice offset is not used.
-            spiApiResponse result = _api.WriteCmdFifoData(parameters, (uint)0, _writeBuffer, true, true);
+            spiApiResponse result = _api.WriteCmdFifoData(parameters, 0, _writeBuffer, true, true);
 
             if (result.Fail)
                 throw new ViperException(ErrorCodes.ProgramFault, string.Format("Write OTP Error - {0} - Value: 0x{1:X8} ", result.ResponseString, result.ResponseValue));
