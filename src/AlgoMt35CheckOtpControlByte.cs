@@ -52,12 +52,12 @@ namespace AlgoLorririaMT35X
             byte otpFileFlag = _parms.Ref.OtpFileFlag;
             // Reads one byte of the OTP array at address 0x40, where the control byte is taken
             // from.
-            SQspiCommandParameters cmd = new SQspiCommandParameters("Read OTP Array Control Byte", 0x4B, 1, 1, 1, 4, 0, 8);
+            SQspiCommandParameters cmd = new SQspiCommandParameters("Read OTP Array Control Byte", Mt35Cmd.READ_OTP_ARRAY_CONTROL_BYTE, 1, 1, 1, 4, 0, 8);
 
             spiApiResponse status;
 
             byte[] data;
-            status = _api.ReadDataFifo(cmd, 0x40, 1, 1, out data);
+            status = _api.ReadDataFifo(cmd, AlgoMt35Const.OTP_ARRAY_CONTROL_BYTE_ADDRESS, 1, 1, out data);
 
             if (status.Fail)
             {

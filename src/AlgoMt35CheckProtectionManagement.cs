@@ -49,7 +49,7 @@ namespace AlgoLorririaMT35X
 
         public void Run()
         {
-            SQspiCommandParameters cmd = new SQspiCommandParameters("Read Protection Management Register", 0x2B, 1, 0, 1, 0, 0, 0);
+            SQspiCommandParameters cmd = new SQspiCommandParameters("Read Protection Management Register", Mt35Cmd.READ_PROTECTION_MANAGEMENT_REGISTER, 1, 0, 1, 0, 0, 0);
 
             spiApiResponse status;
 

@@ -50,7 +50,7 @@ namespace AlgoLorririaMT35X
 
         public void Run()
         {
-            SQspiCommandParameters cmd = new SQspiCommandParameters("Read Sector Protection Register", 0x2D, 1, 0, 1, 0, 0, 0);
+            SQspiCommandParameters cmd = new SQspiCommandParameters("Read Sector Protection Register", Mt35Cmd.READ_SECTOR_PROTECTION, 1, 0, 1, 0, 0, 0);
 
             spiApiResponse status;
 

@@ -60,7 +60,7 @@ namespace AlgoLorririaMT35X
             if (_parms.NumUserPages > (128 * 1024))
             {
                 // check protection management register bit
-                SQspiCommandParameters prtMgmntReg = new SQspiCommandParameters("Read Protection Management Register", 0x2B, 1, 0, 1, 0, 0, 0);
+                SQspiCommandParameters prtMgmntReg = new SQspiCommandParameters("Read Protection Management Register", Mt35Cmd.READ_PROTECTION_MANAGEMENT_REGISTER, 1, 0, 1, 0, 0, 0);
 
                 spiApiResponse protectionManagementStatus;
 
@@ -80,7 +80,7 @@ namespace AlgoLorririaMT35X
                 }
             }
 
-            cmd = new SQspiCommandParameters("Write Status Register1", 0x01, 1, 0, 1, 0, 0, 0, 0x05, 0x06, 0xfffffffc, 0x00000000, 0xffffffff);
+            cmd = new SQspiCommandParameters("Write Status Register1", Mt35Cmd.WRITE_STATUS_REGISTER, 1, 0, 1, 0, 0, 0, 0x05, 0x06, 0xfffffffc, 0x00000000, 0xffffffff);
             // Exactly one data byte is written.
             status = _api.WriteCmdFifoData(cmd, 0, new byte[] { _clearValue }, true);
             if (status.Fail)
@@ -89,7 +89,7 @@ namespace AlgoLorririaMT35X
             }
 
             // read back
-            cmd = new SQspiCommandParameters("Read Status Register", 0x05, 1, 0, 1, 0, 0, 0, 0);
+            cmd = new SQspiCommandParameters("Read Status Register", Mt35Cmd.READ_STATUS_REGISTER, 1, 0, 1, 0, 0, 0, 0);
             status = _api.ReadDataFifo(cmd, 0, 1, 1, out data);
             if (status.Fail)
             {

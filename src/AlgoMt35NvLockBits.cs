@@ -39,7 +39,7 @@ namespace AlgoLorririaMT35X
         
         private byte _readCommand = 0xE2;
         private byte _writeCommand = 0xE3;
-        private byte _readAspRegCommand = 0x2D;
+        private byte _readAspRegCommand = Mt35Cmd.READ_SECTOR_PROTECTION;
 
         public AlgoMt35NvLockBits(IAlgoFpgaV04 api, AlgoMt35AlgorithmSettings parms)
         {

@@ -214,7 +214,7 @@ namespace AlgoLorririaMT35X
         /// <returns>true</returns>
         public bool Validate(Collection<DriverValidationError> errors)
         {
-            if (Password.Length != 8)
+            if (Password.Length != AlgoMt35Const.PASSWORD_BYTE_COUNT)
             {
                 errors.Add(new DriverValidationError(DriverValidationError.Errors.InvalidSetting, $"Invalid Password Register definition length, Password Register definition must be 8 bytes in length. Current Password register definition length: {Password.Length}"));
                 return true;

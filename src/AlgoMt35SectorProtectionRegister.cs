@@ -85,7 +85,7 @@ namespace AlgoLorririaMT35X
 		[Configurable("Sector Protection Security Register", ConfigurationAccess.ReadWrite, "See Notes for more info... ", ConfigurationPresentation.Default)]
         public ProtectionType ProtectionTypeSelection { get; set; }
 
-        private byte _readCommand = 0x2D;
+        private byte _readCommand = Mt35Cmd.READ_SECTOR_PROTECTION;
         private byte _writeCommand = 0x2C;
 
         /// <summary>

@@ -86,11 +86,11 @@ namespace AlgoLorririaMT35X
         public void Run()
         {
             var otpFileFlag = _parms.Ref.OtpFileFlag;
-            SQspiCommandParameters cmdRdOtpControlByte = new SQspiCommandParameters("Read OTP Array Control Byte", 0x4B, 1,
+            SQspiCommandParameters cmdRdOtpControlByte = new SQspiCommandParameters("Read OTP Array Control Byte", Mt35Cmd.READ_OTP_ARRAY_CONTROL_BYTE, 1,
                 1, 1, 4, 0, 8);
             // Reads one byte at address 0x40 using the 4-byte address and 8 dummy cycles given in
             // the command parameters above.
-            var status = _api.ReadDataFifo(cmdRdOtpControlByte, 0x40, 1, 1, out var result);
+            var status = _api.ReadDataFifo(cmdRdOtpControlByte, AlgoMt35Const.OTP_ARRAY_CONTROL_BYTE_ADDRESS, 1, 1, out var result);
 
             if (status.Fail)
             {
@@ -160,7 +160,7 @@ namespace AlgoLorririaMT35X
 
         public void Run()
         {
-            SQspiCommandParameters cmdRdRegister = new SQspiCommandParameters("Read Sector Protection Register", 0x2D, 1, 0, 1, 0, 0, 0);
+            SQspiCommandParameters cmdRdRegister = new SQspiCommandParameters("Read Sector Protection Register", Mt35Cmd.READ_SECTOR_PROTECTION, 1, 0, 1, 0, 0, 0);
             var status = _api.ReadDataFifo(cmdRdRegister, 0, 1, 1, out var result);
 
             if (status.Fail)
@@ -269,7 +269,7 @@ namespace AlgoLorririaMT35X
 
         public void Run()
         {
-            SQspiCommandParameters cmdStatusReg = new SQspiCommandParameters("Write Status Register", 0x01, 1, 0, 1, 0, 0, 0,
+            SQspiCommandParameters cmdStatusReg = new SQspiCommandParameters("Write Status Register", Mt35Cmd.WRITE_STATUS_REGISTER, 1, 0, 1, 0, 0, 0,
                 0x70, 6, 0xFFFFFF5F, 0x80, 0xFFFFFF89);
             var status = _api.WriteCmdFifoData(cmdStatusReg, 0, new[] { _clearValue });
 
@@ -280,7 +280,7 @@ namespace AlgoLorririaMT35X
 
             //Validate the data
 
-            cmdStatusReg = new SQspiCommandParameters("Read Status Register", 0x05, 1, 0, 1, 0, 0, 0);
+            cmdStatusReg = new SQspiCommandParameters("Read Status Register", Mt35Cmd.READ_STATUS_REGISTER, 1, 0, 1, 0, 0, 0);
             status = _api.ReadDataFifo(cmdStatusReg, 0, 1, 1, out var result);
             if (status.Fail)
             {
