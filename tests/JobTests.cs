@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Mt35X.Tests
 {
-    /// <summary> One test a job of the algorithm (J1 - J11). </summary>
+    /// <summary> One test a job of the algorithm. </summary>
     public class JobTests
     {
         private class Probe : AlgoMt35X
@@ -39,7 +39,7 @@ namespace Mt35X.Tests
         };
 
         [Fact]
-        public void J1_DescribesThePart()
+        public void DescribesThePart()
         {
             Probe algo = new Probe();
 
@@ -52,7 +52,7 @@ namespace Mt35X.Tests
         }
 
         [Fact]
-        public void J2_InitSetsUpTheJob()
+        public void InitSetsUpTheJob()
         {
             AlgoMt35X algo = Host.Algo();
 
@@ -72,7 +72,7 @@ namespace Mt35X.Tests
         }
 
         [Fact]
-        public void J3_ValidateChecksSettingsAndImages()
+        public void ValidateChecksSettingsAndImages()
         {
             HostJobRunner runner = Host.Runner("LockBits=13, 22-27");
             runner.OtpImage = Host.OtpImage();
@@ -102,7 +102,7 @@ namespace Mt35X.Tests
         }
 
         [Fact]
-        public void J4_BuildsTheOperationQueue()
+        public void BuildsTheOperationQueue()
         {
             AlgoMt35X algo = Host.Algo();
             algo.JobBceProcessEnum = 4;
@@ -132,7 +132,7 @@ namespace Mt35X.Tests
         }
 
         [Fact]
-        public void J5_ProgramsADevice()
+        public void ProgramsADevice()
         {
             SimulatedMt35x chip = new SimulatedMt35x();
             HostJobRunner runner = Host.Runner(chip, "JobBceProcessEnum=1", "LockBits=3-17", "StatusReg=0x1C",
@@ -160,7 +160,7 @@ namespace Mt35X.Tests
         }
 
         [Fact]
-        public void J6_VerifiesADeviceAndWritesNothing()
+        public void VerifiesADeviceAndWritesNothing()
         {
             SimulatedMt35x chip = new SimulatedMt35x();
             string[] settings = { "LockBits=3-17", "StatusReg=0x1C", "ConfReg3ProgOutputStrength=Strength25Ohm" };
@@ -177,7 +177,7 @@ namespace Mt35X.Tests
         }
 
         [Fact]
-        public void J7_ReadsAMasterDevice()
+        public void ReadsAMasterDevice()
         {
             SimulatedMt35x chip = new SimulatedMt35x();
             HostJobRunner master = Host.Runner(chip, "StatusReg=0x1C", "ConfReg1DummycycleConfig=0x0A", "Password=0102030405060708", "LockBits=3-17");
@@ -202,7 +202,7 @@ namespace Mt35X.Tests
         }
 
         [Fact]
-        public void J8_ProgramsVerifiesAndGuardsTheOtpPage()
+        public void ProgramsVerifiesAndGuardsTheOtpPage()
         {
             SimulatedMt35x chip = new SimulatedMt35x();
             byte[] image = Host.OtpImage();
@@ -227,7 +227,7 @@ namespace Mt35X.Tests
         }
 
         [Fact]
-        public void J9_ReportsTheDeviceAndClearsTheValues()
+        public void ReportsTheDeviceAndClearsTheValues()
         {
             SimulatedMt35x chip = new SimulatedMt35x();
             HostJobRunner runner = Host.Runner(chip, "LockBits=0-2", "StatusReg=0x1C");
@@ -257,7 +257,7 @@ namespace Mt35X.Tests
         }
 
         [Fact]
-        public void J10_ProtectionManagementRegisterSteps()
+        public void ProtectionManagementRegisterSteps()
         {
             SimulatedMt35x chip = new SimulatedMt35x();
             AlgoMt35X algo = Host.Algo(chip: chip);
@@ -290,7 +290,7 @@ namespace Mt35X.Tests
         }
 
         [Fact]
-        public void J11_StartRunsJobsInTurnOnOneChip()
+        public void StartRunsJobsInTurnOnOneChip()
         {
             int rc = 0;
             string output = Host.Console(() => rc = Program.Main(new[] { "LockBits=3-17", "program", "verify" }));
