@@ -10,12 +10,12 @@ using ViperExceptions;
 // ReSharper disable once CheckNamespace
 namespace AlgoLorririaMT35X;
 
+/// <summary>
+/// Erases the user area in 128 kB sectors, one command batch per 16 sectors.
+/// </summary>
 [Serializable]
 public class AlgoMt35Erase : IRun, IOperation
 {
-    /// <summary>
-    /// Erases the user area in 128 kB sectors, one command batch per 16 sectors.
-    /// </summary>
     protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
     private AlgoFpgaApiv04 _api;
     private AlgoMt35AlgorithmSettings _parms;
